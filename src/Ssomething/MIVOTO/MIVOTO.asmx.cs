@@ -1,0 +1,32 @@
+using System.ComponentModel;
+using System.Web;
+using System.Web.Services;
+using System.Web.Services.Protocols;
+using MIVOTO.WebService.EDI.OpenAPI.Classes;
+using MIVOTO.Web;
+using System.Data.SqlClient;
+using MIVOTO.Web.Validation;
+using MIVOTO.Web.Classes;
+
+
+namespace MIVOTO.WebService.EDI.OpenAPI.Ssomething.MIVOTO
+{
+    public class AuthHeader : SoapHeader
+    {
+        public string EDIKEY { get; set; }
+        public string USERID { get; set; }
+        public string PASSWORD { get; set; }
+    }
+
+    [WebService(Namespace = "http://openapi.empsystem.example/Ssomething/MIVOTO/")]
+    [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
+    [ToolboxItem(false)]
+    public class MIVOTO : System.Web.Services.WebService
+    {
+        [WebMethod]
+        public string HelloWorld()
+        {
+            return "Hello World";
+        }
+    }
+}
