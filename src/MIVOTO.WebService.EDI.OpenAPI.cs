@@ -563,7 +563,11 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
         }
 
-        public void ExecuteProcedure(int CD_CONTRACT, string ProcedureName, SqlParameter[] Params, int commandTimeOut, IsolationLevel isolationLevel, string CD_USER, string NO_IPADDRESS, string Form, bool LogSuccesData)
+        public void ExecuteProcedure(int CD_CONTRACT, string ProcedureName, SqlParameter[] Params, string CD_USER, string NO_IPADDRESS)
+        {
+            ExecuteProcedure(CD_CONTRACT, ProcedureName, Params, 1800, IsolationLevel.ReadCommitted, CD_USER, NO_IPADDRESS, "");
+        }
+        public void ExecuteProcedure(int CD_CONTRACT, string ProcedureName, SqlParameter[] Params, int commandTimeOut, IsolationLevel isolationLevel, string CD_USER, string NO_IPADDRESS, string Form, bool LogSuccesData = false)
         {
             SqlConnection Con = null;
             SqlTransaction Tran = null;
@@ -786,7 +790,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                 DisposeAllResouces(Con, Tran);
             }
         }
-        public DataSet ExecuteProcedureOutNoEncoding(int CD_CONTRACT, string ProcedureName, SqlParameter[] Params, int commandTimeOut, IsolationLevel isolationLevel, string CD_USER, string NO_IPADDRESS, string Form, bool LogSuccesData)
+        public DataSet ExecuteProcedureOutNoEncoding(int CD_CONTRACT, string ProcedureName, SqlParameter[] Params, int commandTimeOut, IsolationLevel isolationLevel, string CD_USER, string NO_IPADDRESS, string Form, bool LogSuccesData = false)
         {
             SqlConnection Con = null;
             SqlTransaction Tran = null;
@@ -1436,7 +1440,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                 DisposeAllResouces(Con, Tran);
             }
         }
-        public DataSet GetDataSetNoEncoding(int CD_CONTRACT, CommandType commandType, string SQL, SqlParameter[] Params, int commandTimeOut, IsolationLevel isolationLevel, string UserID, string IPAddress, string Form, bool LogSuccesData)
+        public DataSet GetDataSetNoEncoding(int CD_CONTRACT, CommandType commandType, string SQL, SqlParameter[] Params, int commandTimeOut = 1800, IsolationLevel isolationLevel = IsolationLevel.ReadUncommitted, string UserID = "", string IPAddress = "", string Form = "", bool LogSuccesData = false)
         {
             SqlConnection Con = null;
             SqlTransaction Tran = null;

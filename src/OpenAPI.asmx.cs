@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Data;
 using System.Web;
 using System.Web.Services;
+using System.Web.Services.Protocols;
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
 using System.Net;
 

@@ -6,6 +6,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
+using Login = MIVOTO.WebService.EDI.OpenAPI.Classes.Login;
 using Newtonsoft.Json;
 using System.Data.SqlClient;
 using System.Text;

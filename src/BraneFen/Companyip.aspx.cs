@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using System.Web.Services;
 
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
+using Login = MIVOTO.WebService.EDI.OpenAPI.Classes.Login;
 
 namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
 {

@@ -6,6 +6,7 @@ using System.Web.UI.WebControls;
 using Newtonsoft.Json;
 
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
+using Login = MIVOTO.WebService.EDI.OpenAPI.Classes.Login;
 
 namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
 {

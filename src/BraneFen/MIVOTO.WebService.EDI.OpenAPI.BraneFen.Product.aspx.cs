@@ -8,7 +8,6 @@ using System.Web;
 using Newtonsoft.Json;
 
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
-using MIVOTO.WebService.EDI.OpenAPI.Classes.Param;
 
 namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
 {

@@ -42,7 +42,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.Inventory
     [WebService(Namespace = "http://openapi.empsystem.example/RalmeTro/", Description = "OpenAPI for MIVOTO powered by SOLVETOR<p>To Use This API, Contact Your MIVOTO System Administrator<hr> ")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [ToolboxItem(false)]
-    public class Inventory : WebService
+    public class Inventory : System.Web.Services.WebService
     {
         private int _CD_CONTRACT = 1;
         private string _CD_USER = "";

@@ -4,10 +4,7 @@ using System.Web.Services;
 using System.Web.Services.Protocols;
 using Newtonsoft.Json;
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
-using MIVOTO.Web;
 using System.Data.SqlClient;
-using MIVOTO.Web.Validation;
-using MIVOTO.Web.Classes;
 
 namespace MIVOTO.WebService.EDI.OpenAPI.Ssomething.Front
 {

@@ -3,10 +3,7 @@ using System.Web;
 using System.Web.Services;
 using System.Web.Services.Protocols;
 using MIVOTO.WebService.EDI.OpenAPI.Classes;
-using MIVOTO.Web;
 using System.Data.SqlClient;
-using MIVOTO.Web.Validation;
-using MIVOTO.Web.Classes;
 
 
 namespace MIVOTO.WebService.EDI.OpenAPI.Ssomething.MIVOTO

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="MIVOTO.WebService.EDI.OpenAPI.Ssomething.MIVOTO.MIVOTO" %>
