@@ -36,6 +36,7 @@ namespace BackEnd.Tests
                     if (Http.GetStringAsync("test.aspx?CD_CUST=up").Result.Contains("up")) break;
                 }
                 catch (Exception) when (DateTime.Now < until && !start.HasExited) { }
+                catch (Exception) { Dispose(); throw; }
             }
         }
 
