@@ -1705,7 +1705,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
         public string GetConnectionString(string dbip, string dbport, string dbname, string dbid, string dbpwd)
         {
-            return "Asynchronous Processing=true;Data Source=" + dbip + "," + dbport + ";Initial Catalog=" + dbname + ";Persist Security Info=True;User ID=" + dbid + ";Password=" + dbpwd;
+            string server = System.Configuration.ConfigurationManager.AppSettings["SqlServer"];
+            return "Data Source=" + (server ?? dbip + "," + dbport) + ";Initial Catalog=" + dbname + ";Persist Security Info=True;User ID=" + dbid + ";Password=" + dbpwd;
         }
 
         private SqlParameter[] DecryptParameterName(SqlParameter[] Params)
