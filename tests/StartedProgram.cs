@@ -18,7 +18,7 @@ namespace BackEnd.Tests
 
         public StartedProgram()
         {
-            start = Process.Start(new ProcessStartInfo("bash", "start")
+            start = Process.Start(new ProcessStartInfo("bash", "start tests/data.sql")
             {
                 WorkingDirectory = Root,
                 RedirectStandardOutput = true,
