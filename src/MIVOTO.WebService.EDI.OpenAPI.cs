@@ -647,6 +647,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                     Command.ExecuteNonQuery();
                     Tran.Commit();
+                    Command.Parameters.Clear();
                 }
 
                 if (LogSuccesData)

@@ -189,7 +189,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     queryParam[1] = new SqlParameter("@DO", company.Do.ToString());
                     queryParam[2] = new SqlParameter("@CD_COMPANY", CD_COMPANY);
                     queryParam[3] = new SqlParameter("@NM_COMPANY", NM_COMPANY);
-                    queryParam[4] = new SqlParameter("@CD_COMPANYSLTYPE", company.Do.ToString());
+                    queryParam[4] = new SqlParameter("@CD_COMPANYSLTYPE", company.nec_CompanyType.ToString());
                     queryParam[5] = new SqlParameter("@NM_CONTACT", NM_CONTACT);
                     queryParam[6] = new SqlParameter("@NO_CONTACT", NO_CONTACT);
                     queryParam[7] = new SqlParameter("@NO_ZIP", NO_ZIP);
@@ -202,7 +202,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                         || company.Do == SOAPBase.enumDo.UPDATE
                         || company.Do == SOAPBase.enumDo.DELETE)
                     {
-                        manager.ExecuteProcedure(_CD_CONTRACT, "API_Set_OrderMasterDetailInformation"
+                        manager.ExecuteProcedure(_CD_CONTRACT, "API_Set_CompanyInformation"
                             , queryParam, 1000, System.Data.IsolationLevel.ReadCommitted, _APIHeader.USERID, _NO_IPADDRESS, this.ToString());
 
                         company.ret_ReturnValue = "Success";
@@ -220,7 +220,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     }
                     else if(company.nec_CompanyType == 0)
                     {
-                        query.AppendLine("SELECT * FROM T_COMPANYIP WHERE CD_CONTRACT = @CD_CONTRACT AND CD_COMPANYSL = @CD_COMPANY");
+                        query.AppendLine("SELECT * FROM T_COMPANYIP WHERE CD_CONTRACT = @CD_CONTRACT AND CD_COMPANYIP = @CD_COMPANY");
                     }
                     using (DataTable dt = manager.GetDataSetNoEncoding(_CD_CONTRACT, CommandType.Text
                             , query.ToString(), queryParam, 1000, System.Data.IsolationLevel.ReadCommitted, _APIHeader.USERID, "", this.ToString()).Tables[0])

@@ -174,11 +174,11 @@ namespace SqlServer
                     Assign(scope, set.Variable.Name, Eval(set.Expression, scope));
                     break;
                 case IfStatement ifStatement:
-                    if (Truth(ifStatement.Predicate, scope)) Run(ifStatement.ThenStatement, scope, output);
+                    if (Truth(ifStatement, ifStatement.Predicate, scope)) Run(ifStatement.ThenStatement, scope, output);
                     else if (ifStatement.ElseStatement != null) Run(ifStatement.ElseStatement, scope, output);
                     break;
                 case WhileStatement loop:
-                    while (Truth(loop.Predicate, scope)) Run(loop.Statement, scope, output);
+                    while (Truth(loop, loop.Predicate, scope)) Run(loop.Statement, scope, output);
                     break;
                 case BeginEndBlockStatement block:
                     foreach (var s in block.StatementList.Statements) Run(s, scope, output);
@@ -278,9 +278,10 @@ namespace SqlServer
             return rs.Rows.Count == 0 ? null : rs.Rows[0][0];
         }
 
-        bool Truth(BooleanExpression e, Dictionary<string, Variable> scope)
+        /// <summary>The condition of IF or WHILE: the tokens after the keyword, where EXISTS stands outside the predicate's own.</summary>
+        bool Truth(TSqlStatement owner, BooleanExpression e, Dictionary<string, Variable> scope)
         {
-            var rs = Query("SELECT CASE WHEN " + new Translator(this, e, scope).Emit(e) + " THEN 1 ELSE 0 END", scope);
+            var rs = Query("SELECT CASE WHEN " + new Translator(this, owner, scope).Range(owner.FirstTokenIndex + 1, e.LastTokenIndex, owner) + " THEN 1 ELSE 0 END", scope);
             return System.Convert.ToInt64(rs.Rows[0][0]) == 1;
         }
 
@@ -399,7 +400,7 @@ namespace SqlServer
             switch (name)
             {
                 case "INT": case "BIGINT": case "SMALLINT": case "TINYINT": case "BIT":
-                    if (value is string s) return long.TryParse(s.Trim(), out var l) ? l : (long)double.Parse(s.Trim(), CultureInfo.InvariantCulture);
+                    if (value is string s) return s.Trim() == "" ? 0L : long.TryParse(s.Trim(), out var l) ? l : (long)double.Parse(s.Trim(), CultureInfo.InvariantCulture);
                     return (long)ToDouble(value);
                 case "DECIMAL": case "NUMERIC": case "MONEY": case "FLOAT": case "REAL":
                     return ToDouble(value);

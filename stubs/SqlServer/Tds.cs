@@ -193,7 +193,9 @@ namespace SqlServer
             {
                 string name = Encoding.Unicode.GetString(r.ReadBytes(2 * r.ReadByte()));
                 byte status = r.ReadByte();
-                args.Add((name, (status & 1) != 0, ReadValue(r)));
+                var value = ReadValue(r);
+                // A parameter sent as DEFAULT takes the procedure's default.
+                if ((status & 2) == 0) args.Add((name, (status & 1) != 0, value));
             }
 
             var outputs = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);

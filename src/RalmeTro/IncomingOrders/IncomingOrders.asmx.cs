@@ -184,7 +184,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.IncomingOrders
                                     if (psOrderNumber == "") { throw new Exception("OrderNumber"); }
                                     string psShipToName = this.ValidateDefaultValue(psOrder.ShipToName, "").ToString();
                                     if (psShipToName == "") { throw new Exception("ShipToName"); }
-                                    string psShipToTelephone = this.ValidateDefaultValue(psOrder.ShipToName, "").ToString();
+                                    string psShipToTelephone = this.ValidateDefaultValue(psOrder.ShipToTelephone, "").ToString();
                                     if (psShipToTelephone == "") { throw new Exception("ShipToTelephone"); }
                                     string psItemID = this.ValidateDefaultValue(psOrder_Line.ItemID, "").ToString();
                                     if (psItemID == "") { throw new Exception("ItemID"); }
