@@ -53,6 +53,29 @@ namespace BackEnd.Tests
             return dir;
         }
 
+        /// <summary>
+        /// Posts a JSON document to a page as its form body: an empty field name and the document
+        /// URL-encoded, which Mono's Request.Form.ToString() gives back as the document.
+        /// </summary>
+        public string PostJson(string path, string json)
+        {
+            return Post(path, "application/x-www-form-urlencoded", "=" + Uri.EscapeDataString(json));
+        }
+
+        /// <summary>Rows of the database that the SQL Server stand-in keeps, read from its SQLite file.</summary>
+        public List<Dictionary<string, object>> Rows(string sql, params (string Name, object Value)[] args)
+        {
+            using var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(Path.GetTempPath(), "sqlserver-14330.db") + ";Mode=ReadOnly");
+            db.Open();
+            using var command = db.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in args) command.Parameters.AddWithValue(name, value);
+            using var reader = command.ExecuteReader();
+            var rows = new List<Dictionary<string, object>>();
+            while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, i => reader.GetValue(i)));
+            return rows;
+        }
+
         public string Post(string path, string contentType, string body)
         {
             using var content = new StringContent(body, Encoding.UTF8, contentType);
