@@ -18,7 +18,7 @@ namespace BackEnd.Tests
 
         public StartedProgram()
         {
-            start = Process.Start(new ProcessStartInfo("bash", "start tests/data.sql")
+            start = Process.Start(new ProcessStartInfo("bash", "start tests/data.sql tests/epost")
             {
                 WorkingDirectory = Root,
                 RedirectStandardOutput = true,

@@ -159,7 +159,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
 
             if (txtKeyword.Text.Trim().Length > 0)
             {
-                string _url = "http://biz.epost.go.kr/KpostPortal/openapi";
+                string _url = System.Configuration.ConfigurationManager.AppSettings["EPostUrl"] ?? "http://biz.epost.go.kr/KpostPortal/openapi";
                 string _key = "YOUR_EPOST_API_KEY";
                 string _query = Uri.EscapeDataString(NO_TNUM);
 
