@@ -176,6 +176,7 @@ namespace BackEnd.Tests
             {
                 var context = listener.GetContext();
                 context.Response.ContentType = "image/png";
+                context.Response.ContentLength64 = image.Length;
                 context.Response.OutputStream.Write(image);
                 context.Response.Close();
                 listener.Stop();
@@ -189,7 +190,7 @@ namespace BackEnd.Tests
             string json = "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"Y\",\"DATA_LIST\":[{\"CD_PRODUCT\":\"P300\",\"CD_PRODUCTMAIN\":\"P3\",\"NM_PRODUCT\":\"모자\",\"CD_BRAND\":\"B1\",\"NM_BRAND\":\"브랜드\","
                 + "\"PR_TAG\":1000.5,\"CD_COMPANYIP\":\"V01\",\"NM_IMAGEURL\":\"" + ServeImage() + "\"}]}";
             string reply = program.PostJson("BraneFen/Product.aspx", json);
-            Assert.Equal("{\"YN_RESULT\":\"Y\",\"RESULT_LIST\":[]}", reply);
+            Assert.True(reply == "{\"YN_RESULT\":\"Y\",\"RESULT_LIST\":[]}", reply);
 
             var product = program.Rows("SELECT P.NM_PRODUCT, P.PR_TAG, B.NM_BRAND, D.CD_BARCODE, D.CD_FLOCATION FROM T_PRODUCT P INNER JOIN T_BRAND B ON B.CD_CONTRACT = P.CD_CONTRACT AND B.CD_BRAND = P.CD_BRAND INNER JOIN T_PRODUCTDETAIL D ON D.CD_CONTRACT = P.CD_CONTRACT AND D.CD_PRODUCT = P.CD_PRODUCT WHERE P.CD_CONTRACT = 100 AND P.CD_PRODUCT = 'P300'").Single();
             Assert.Equal(("모자", 1000.5, "브랜드", "P300", "00-00-00-00"), (product["NM_PRODUCT"], Convert.ToDouble(product["PR_TAG"]), product["NM_BRAND"], product["CD_BARCODE"], product["CD_FLOCATION"]));

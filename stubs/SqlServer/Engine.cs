@@ -59,8 +59,6 @@ namespace SqlServer
             Db.CreateFunction("tsql_len", (object a) => a == null ? null : (object)(long)System.Convert.ToString(a, CultureInfo.InvariantCulture).TrimEnd(' ').Length);
             Db.CreateFunction("hashbytes", (string algorithm, object value) => Hash(algorithm, value));
             Db.CreateFunction("charindex", (string find, string within) => find == null || within == null ? null : (object)(long)(within.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1));
-            Db.CreateFunction("left", (string s, long n) => s == null ? null : s.Substring(0, (int)Math.Min(n, s.Length)));
-            Db.CreateFunction("right", (string s, long n) => s == null ? null : s.Substring(s.Length - (int)Math.Min(n, s.Length)));
             foreach (var f in Catalog.Functions.Values) Register(f);
         }
 
@@ -417,7 +415,7 @@ namespace SqlServer
                         int code = style == null ? -1 : System.Convert.ToInt32(style);
                         if (value is byte[] bytes) text = (code == 1 ? "0x" : "") + System.Convert.ToHexString(bytes);
                         else if (value is string str && code >= 0 && TryParseDate(str, out var d))
-                            text = code == 112 ? d.ToString("yyyyMMdd") : code == 23 ? d.ToString("yyyy-MM-dd") : code == 108 ? d.ToString("HH:mm:ss") : d.ToString("yyyy-MM-dd HH:mm:ss");
+                            text = code == 112 ? d.ToString("yyyyMMdd") : d.ToString("yyyy-MM-dd HH:mm:ss");
                         else text = System.Convert.ToString(value, CultureInfo.InvariantCulture);
                         int open = type.IndexOf('(');
                         if (open > 0 && int.TryParse(type.Substring(open + 1).TrimEnd(')'), out int length) && text.Length > length) text = text.Substring(0, length);
@@ -443,14 +441,8 @@ namespace SqlServer
         {
             if (value == null) return null;
             byte[] data = value as byte[] ?? Encoding.UTF8.GetBytes(System.Convert.ToString(value, CultureInfo.InvariantCulture));
-            switch (algorithm.ToUpperInvariant())
-            {
-                case "SHA2_256": return SHA256.HashData(data);
-                case "SHA2_512": return SHA512.HashData(data);
-                case "SHA1": case "SHA": return SHA1.HashData(data);
-                case "MD5": return MD5.HashData(data);
-                default: throw new SqlError("HASHBYTES does not know " + algorithm + ".");
-            }
+            if (algorithm.ToUpperInvariant() != "SHA2_256") throw new SqlError("HASHBYTES does not know " + algorithm + ".");
+            return SHA256.HashData(data);
         }
     }
 
