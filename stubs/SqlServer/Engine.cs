@@ -87,16 +87,12 @@ namespace SqlServer
         public List<object> RunBatch(string sql, Dictionary<string, Variable> scope)
         {
             var output = new List<object>();
-            var script = Parse(sql);
-            try
+            Guard(output, () =>
             {
-                foreach (var batch in script.Batches)
+                foreach (var batch in Parse(sql).Batches)
                     foreach (var statement in batch.Statements)
                         Run(statement, scope, output);
-            }
-            catch (ReturnSignal) { }
-            catch (SqlError e) { output.Add(e); }
-            catch (SqliteException e) { output.Add(new SqlError(e.SqliteErrorCode, e.Message)); }
+            });
             return output;
         }
 
@@ -110,7 +106,7 @@ namespace SqlServer
                 return output;
             }
             var scope = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
-            try
+            Guard(output, () =>
             {
                 foreach (ProcedureParameter p in procedure.Parameters)
                 {
@@ -121,13 +117,22 @@ namespace SqlServer
                     scope[p.VariableName.Value] = v;
                 }
                 foreach (var statement in procedure.StatementList.Statements) Run(statement, scope, output);
+            });
+            foreach (ProcedureParameter p in procedure.Parameters)
+                if (p.Modifier == ParameterModifier.Output && scope.TryGetValue(p.VariableName.Value, out var v)) outputs[p.VariableName.Value] = v;
+            return output;
+        }
+
+        /// <summary>Runs statements until RETURN or an error, which ends them and is reported.</summary>
+        static void Guard(List<object> output, Action run)
+        {
+            try
+            {
+                run();
             }
             catch (ReturnSignal) { }
             catch (SqlError e) { output.Add(e); }
             catch (SqliteException e) { output.Add(new SqlError(e.SqliteErrorCode, e.Message)); }
-            foreach (ProcedureParameter p in procedure.Parameters)
-                if (p.Modifier == ParameterModifier.Output && scope.TryGetValue(p.VariableName.Value, out var v)) outputs[p.VariableName.Value] = v;
-            return output;
         }
 
         static TSqlScript Parse(string sql)
@@ -330,23 +335,15 @@ namespace SqlServer
         {
             var values = rs.Rows.Select(r => r[i]).Where(v => v != null).ToList();
             string type;
-            switch (declared)
+            if (declared == "INTEGER" || declared == "REAL" || declared == "TEXT" || declared == "BLOB")
             {
-                case "INT": case "SMALLINT": case "TINYINT": type = "INT"; break;
-                case "BIGINT": case "BIT": case "DATETIME": case "FLOAT": type = declared; break;
-                case "SMALLDATETIME": case "DATE": type = "DATETIME"; break;
-                case "DECIMAL": case "NUMERIC": case "MONEY":
-                    type = Catalog.ColumnTypes.TryGetValue(rs.Names[i], out var t) && t.Contains(',') ? "DECIMAL," + t.Split(',')[1].Trim(' ', ')') : "DECIMAL,2";
-                    break;
-                case "INTEGER": case "REAL": case "TEXT": case "BLOB":
-                    if (values.Any(v => v is string)) type = "NVARCHAR";
-                    else if (values.Any(v => v is byte[])) type = "VARBINARY";
-                    else if (values.Any(v => v is double)) type = "FLOAT";
-                    else if (values.Any(v => v is long l && (l > int.MaxValue || l < int.MinValue))) type = "BIGINT";
-                    else type = values.Count > 0 ? "INT" : "NVARCHAR";
-                    break;
-                default: type = declared.StartsWith("VARBINARY") || declared == "IMAGE" ? "VARBINARY" : "NVARCHAR"; break;
+                if (values.Any(v => v is string)) type = "NVARCHAR";
+                else if (values.Any(v => v is byte[])) type = "VARBINARY";
+                else if (values.Any(v => v is double)) type = "FLOAT";
+                else if (values.Any(v => v is long l && (l > int.MaxValue || l < int.MinValue))) type = "BIGINT";
+                else type = values.Count > 0 ? "INT" : "NVARCHAR";
             }
+            else type = SendType(Catalog.ColumnTypes.TryGetValue(rs.Names[i], out var t) && t.Split('(')[0] == declared ? t : declared);
             try
             {
                 foreach (var row in rs.Rows) row[i] = Tds.ToClr(type, row[i]);
@@ -359,16 +356,26 @@ namespace SqlServer
             return type;
         }
 
+        /// <summary>The TDS type that a value of a declared T-SQL type is sent as; a decimal keeps its scale.</summary>
+        public static string SendType(string declared)
+        {
+            string name = declared.Split('(')[0];
+            switch (name)
+            {
+                case "INT": case "SMALLINT": case "TINYINT": return "INT";
+                case "BIGINT": case "BIT": case "DATETIME": case "FLOAT": return name;
+                case "SMALLDATETIME": case "DATE": return "DATETIME";
+                case "DECIMAL": case "NUMERIC": case "MONEY": return "DECIMAL," + (declared.Contains(',') ? declared.Split(',')[1].TrimEnd(')') : "2");
+                case "VARBINARY": case "IMAGE": return "VARBINARY";
+                default: return "NVARCHAR";
+            }
+        }
+
         // ---- T-SQL's own functions and conversions
 
         public static string TypeText(DataTypeReference type)
         {
             return type == null ? "SQL_VARIANT" : string.Concat(type.ScriptTokenStream.Skip(type.FirstTokenIndex).Take(type.LastTokenIndex - type.FirstTokenIndex + 1).Select(t => t.Text)).ToUpperInvariant().Replace(" ", "");
-        }
-
-        static bool IsNumber(object v)
-        {
-            return v is long || v is double;
         }
 
         /// <summary>T-SQL's +: strings are joined, numbers added, and a number with a string adds.</summary>

@@ -224,7 +224,7 @@ namespace SqlServer
             {
                 if (a.Output && outputs.TryGetValue(a.Name, out var v))
                 {
-                    string type = ValueType(v.Type, v.Value);
+                    string type = Session.SendType(v.Type);
                     w.Write((byte)0xAC); w.Write(ordinal);
                     w.Write((byte)a.Name.Length); w.Write(Encoding.Unicode.GetBytes(a.Name));
                     w.Write((byte)1); w.Write(0); w.Write((ushort)0);
@@ -404,20 +404,6 @@ namespace SqlServer
             var data = new MemoryStream();
             for (int n = r.ReadInt32(); n > 0; n = r.ReadInt32()) data.Write(r.ReadBytes(n));
             return data.ToArray();
-        }
-
-        /// <summary>The type an output value is sent as: its variable's declared type.</summary>
-        static string ValueType(string declared, object value)
-        {
-            string name = declared.Split('(')[0];
-            switch (name)
-            {
-                case "INT": case "SMALLINT": case "TINYINT": return "INT";
-                case "BIGINT": case "BIT": case "DATETIME": case "FLOAT": return name;
-                case "DECIMAL": case "NUMERIC": case "MONEY": return declared.Contains(',') ? "DECIMAL," + declared.Split(',')[1].TrimEnd(')') : "DECIMAL,2";
-                case "VARBINARY": return "VARBINARY";
-                default: return "NVARCHAR";
-            }
         }
 
         /// <summary>The CLR value of a SQLite value for the TDS type; FormatException where it has none.</summary>
