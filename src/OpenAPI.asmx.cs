@@ -377,9 +377,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     queryParam[21] = new SqlParameter("@EX_PRODUCT",        ValidateDefaultValue(orderMasterDetail.opt_ProductName, "").ToString());
                     queryParam[22] = new SqlParameter("@EX_OPTION",         ValidateDefaultValue(orderMasterDetail.opt_OptionName, "").ToString());
                     queryParam[23] = new SqlParameter("@CD_PRODUCT",        orderMasterDetail.nec_ProductCode);
-                    queryParam[24] = new SqlParameter("@CD_COLOR",          orderMasterDetail.opt_ColorCode);
-                    queryParam[25] = new SqlParameter("@CD_SIZE",           orderMasterDetail.opt_SizeCode);
-                    queryParam[26] = new SqlParameter("@CD_BARCODE",        orderMasterDetail.opt_BarCode);
+                    queryParam[24] = new SqlParameter("@CD_COLOR",          CD_COLOR);
+                    queryParam[25] = new SqlParameter("@CD_SIZE",           CD_SIZE);
+                    queryParam[26] = new SqlParameter("@CD_BARCODE",        CD_BARCODE);
                     queryParam[27] = new SqlParameter("@EX_LOT",            ValidateDefaultValue(orderMasterDetail.opt_LotNumber, "").ToString());
                     queryParam[28] = new SqlParameter("@NO_QTY",            orderMasterDetail.nec_Quantity);
                     queryParam[29] = new SqlParameter("@PR_SELL",           ValidateDefaultValue(orderMasterDetail.opt_Price, 0));

@@ -22,7 +22,7 @@ namespace BackEnd.Tests
 
         private static XElement Record(string name, params (string Field, object Value)[] fields)
         {
-            return new XElement(name, fields.Select(f => new XElement(Api + f.Field, f.Value)));
+            return new XElement(name, fields.Where(f => f.Value != null).Select(f => new XElement(Api + f.Field, f.Value)));
         }
 
         private string Field(XElement reply, string name)
@@ -68,9 +68,11 @@ namespace BackEnd.Tests
             Assert.Equal(("Success", "1", "10"), (Field(first, "ret_ReturnValue"), Field(first, "ret_SalesSequence"), Field(first, "ret_OrderState")));
             Assert.Equal(("Success", "2"), (Field(second, "ret_ReturnValue"), Field(second, "ret_SalesSequence")));
             Assert.Equal(Field(first, "ret_SalesKeyNumber"), Field(second, "ret_SalesKeyNumber"));
+            var third = Order("WEB-1", "Lee", "P200", "BLK", "XL", null, 1);
+            Assert.Equal(("Success", "3"), (Field(third, "ret_ReturnValue"), Field(third, "ret_SalesSequence")));
 
-            var lines = program.Rows("SELECT D.NO_PM2, D.CD_COLOR, S.EX_TNAME FROM T_SALESONLINEDETAIL D INNER JOIN T_SALESONLINE S ON S.CD_CONTRACT = D.CD_CONTRACT AND S.NO_PM1 = D.NO_PM1 WHERE S.EX_UNIQUE1 = 'WEB-1' AND S.DT_DATE = '20240301' ORDER BY D.NO_PM2");
-            Assert.Equal(new[] { "1 RED Lee", "2 BLUE Lee" }, lines.Select(l => l["NO_PM2"] + " " + l["CD_COLOR"] + " " + l["EX_TNAME"]));
+            var lines = program.Rows("SELECT D.NO_PM2, D.CD_COLOR, D.CD_BARCODE, S.EX_TNAME FROM T_SALESONLINEDETAIL D INNER JOIN T_SALESONLINE S ON S.CD_CONTRACT = D.CD_CONTRACT AND S.NO_PM1 = D.NO_PM1 WHERE S.EX_UNIQUE1 = 'WEB-1' AND S.DT_DATE = '20240301' ORDER BY D.NO_PM2");
+            Assert.Equal(new[] { "1 RED Lee 8800000000011", "2 BLUE Lee 8800000000028", "3 BLK Lee 8800000000035" }, lines.Select(l => l["NO_PM2"] + " " + l["CD_COLOR"] + " " + l["EX_TNAME"] + " " + l["CD_BARCODE"]));
         }
 
         private static string[] Cancelled(XElement reply)
