@@ -46,12 +46,12 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Alritec
 
             // Any other key, including an empty one, falls to the error branch and no log row is
             // written.
-            if (sEDIKey == "EDI_KEY_PLACEHOLDER")
+            if (sEDIKey == System.Configuration.ConfigurationManager.AppSettings["AlritecEdiKey"])
             {
                 //로그인
 
                 Login UserLogin = new Login();
-                UserLogin.LoginCheck("CONTRACT_KEY_PLACEHOLDER", out Contract, out ContractAlias);
+                UserLogin.LoginCheck(System.Configuration.ConfigurationManager.AppSettings["AlritecContractKey"], out Contract, out ContractAlias);
 
                 // Response.End stops the page here, so a failed login never reaches the query or
                 // the log.
