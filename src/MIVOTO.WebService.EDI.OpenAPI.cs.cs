@@ -344,10 +344,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
 
             if (JSONDATA != "")
             {
-                // Every occurrence of the text null becomes an empty string before parsing,
-                // including inside values, so a product code containing "null" is altered; a JSON
-                // null for DATA_LIST becomes "" and the Length read below then throws.
-                JSONDATA = JSONDATA.Replace("null", "\"\"");
+                // Every JSON null becomes an empty string before parsing; a JSON null for
+                // DATA_LIST becomes "" and the Length read below then throws.
+                JSONDATA = MIVOTO.WebService.EDI.OpenAPI.Classes.CommonFunction.JsonNullToEmpty(JSONDATA);
 
                 JSON = JsonConvert.DeserializeObject<JsonRequest_DATA_LIST>(JSONDATA);
 

@@ -124,10 +124,10 @@ namespace BackEnd.Tests
         [Fact]
         public void Companyip_page_saves_the_suppliers_and_logs_the_exchange()
         {
-            string reply = program.PostJson("BraneFen/Companyip.aspx", "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"N\",\"DATA_LIST\":[{\"CD_COMPANYIP\":\"V10\",\"NM_COMPANYIP\":\"위탁처\",\"CD_COMPANYIPTYPE\":\"위탁\"},{\"CD_COMPANYIP\":\"V11\",\"NM_COMPANYIP\":\"사입처\",\"CD_COMPANYIPTYPE\":\"사입\",\"NM_ADDRIP\":\"Busan\"}]}");
+            string reply = program.PostJson("BraneFen/Companyip.aspx", "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"N\",\"DATA_LIST\":[{\"CD_COMPANYIP\":\"V10\",\"NM_COMPANYIP\":\"위탁처\",\"CD_COMPANYIPTYPE\":\"위탁\"},{\"CD_COMPANYIP\":\"V11\",\"NM_COMPANYIP\":\"사입처\",\"CD_COMPANYIPTYPE\":\"사입\",\"NM_ADDRIP\":\"annulled lot, Busan\"}]}");
             Assert.Equal("{\"YN_RESULT\":\"Y\",\"NO_FAILCOUNT\":\"0\"}", reply);
             var saved = program.Rows("SELECT CD_COMPANYIP, CD_COMPANYIPTYPE, NM_ADDRIP FROM T_COMPANYIP WHERE CD_CONTRACT = 100 AND CD_COMPANYIP IN ('V10', 'V11') ORDER BY CD_COMPANYIP");
-            Assert.Equal(new[] { "V10 R ", "V11 B Busan" }, saved.Select(r => r["CD_COMPANYIP"] + " " + r["CD_COMPANYIPTYPE"] + " " + r["NM_ADDRIP"]));
+            Assert.Equal(new[] { "V10 R ", "V11 B annulled lot, Busan" }, saved.Select(r => r["CD_COMPANYIP"] + " " + r["CD_COMPANYIPTYPE"] + " " + r["NM_ADDRIP"]));
             var log = Log(reply);
             Assert.Equal((100L, "IN", "OUT", 2L, 0L), (log["CD_CONTRACT"], log["CD_OUTIN"], log["CD_REPLY"], log["NO_COUNT"], log["NO_FAIL"]));
             Assert.Contains("****", (string)log["NM_EDI"]);
@@ -136,10 +136,10 @@ namespace BackEnd.Tests
         [Fact]
         public void Invoice_page_saves_the_invoice_of_an_order()
         {
-            string reply = program.PostJson("BraneFen/Invoice.aspx", "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"Y\",\"DATA_LIST\":[{\"NO_PAY\":\"ORD-2\",\"NO_INVOICE\":\"INV-2\",\"NM_ETC1\":\"shop\",\"NM_ETC30\":\"last\"}]}");
+            string reply = program.PostJson("BraneFen/Invoice.aspx", "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"Y\",\"DATA_LIST\":[{\"NO_PAY\":\"ORD-2\",\"NO_INVOICE\":\"INV-2\",\"NM_ETC1\":\"annulled shop\",\"NM_ETC30\":\"last\"}]}");
             Assert.Equal("{\"YN_RESULT\":\"Y\",\"RESULT_LIST\":[]}", reply);
             var invoice = program.Rows("SELECT * FROM T_INVOICE WHERE CD_CONTRACT = 100 AND NO_PAY = 'ORD-2'").Single();
-            Assert.Equal(("INV-2", "shop", "last"), (invoice["NO_INVOICE"], invoice["NM_ETC1"], invoice["NM_ETC30"]));
+            Assert.Equal(("INV-2", "annulled shop", "last"), (invoice["NO_INVOICE"], invoice["NM_ETC1"], invoice["NM_ETC30"]));
             Assert.Equal((1L, 0L), (Log(reply)["NO_COUNT"], Log(reply)["NO_FAIL"]));
         }
 
@@ -190,13 +190,17 @@ namespace BackEnd.Tests
         public void Product_page_saves_brand_product_and_thumbnail()
         {
             string json = "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"Y\",\"DATA_LIST\":[{\"CD_PRODUCT\":\"P300\",\"CD_PRODUCTMAIN\":\"P3\",\"NM_PRODUCT\":\"모자\",\"CD_BRAND\":\"B1\",\"NM_BRAND\":\"브랜드\","
-                + "\"PR_TAG\":1000.5,\"CD_COMPANYIP\":\"V01\",\"NM_IMAGEURL\":\"" + ServeImage() + "\"}]}";
+                + "\"PR_TAG\":1000.5,\"CD_COMPANYIP\":\"V01\",\"NM_IMAGEURL\":\"" + ServeImage() + "\"},"
+                + "{\"CD_PRODUCT\":\"P301\",\"NM_PRODUCT\":\"nullable cap\",\"CD_BRAND\":\"B1\",\"NM_BRAND\":\"브랜드\",\"PR_TAG\":null,\"PR_NORMAL\":900}]}";
             string reply = program.PostJson("BraneFen/Product.aspx", json);
             Assert.True(reply == "{\"YN_RESULT\":\"Y\",\"RESULT_LIST\":[]}", reply);
 
             var product = program.Rows("SELECT P.NM_PRODUCT, P.PR_TAG, B.NM_BRAND, D.CD_BARCODE, D.CD_FLOCATION FROM T_PRODUCT P INNER JOIN T_BRAND B ON B.CD_CONTRACT = P.CD_CONTRACT AND B.CD_BRAND = P.CD_BRAND INNER JOIN T_PRODUCTDETAIL D ON D.CD_CONTRACT = P.CD_CONTRACT AND D.CD_PRODUCT = P.CD_PRODUCT WHERE P.CD_CONTRACT = 100 AND P.CD_PRODUCT = 'P300'").Single();
             Assert.Equal(("모자", 1000.5, "브랜드", "P300", "00-00-00-00"), (product["NM_PRODUCT"], Convert.ToDouble(product["PR_TAG"]), product["NM_BRAND"], product["CD_BARCODE"], product["CD_FLOCATION"]));
             Assert.Single(program.Rows("SELECT * FROM T_WAREHOUSEBRAND WHERE CD_CONTRACT = 100 AND CD_BRAND = 'B1' AND CD_WAREHOUSEP = 'WH001'"));
+            // A name with the letters null in it is kept, and a null price is taken as none.
+            var second = program.Rows("SELECT NM_PRODUCT, PR_TAG, PR_NORMAL FROM T_PRODUCT WHERE CD_CONTRACT = 100 AND CD_PRODUCT = 'P301'").Single();
+            Assert.Equal(("nullable cap", 0.0, 900.0), (second["NM_PRODUCT"], Convert.ToDouble(second["PR_TAG"]), Convert.ToDouble(second["PR_NORMAL"])));
 
             // The stored image is a JPEG scaled to 100 pixels on its longer side.
             var image = (byte[])program.Rows("SELECT IM_IMAGE FROM T_PRODUCTIMAGE WHERE CD_CONTRACT = 100 AND CD_PRODUCT = 'P300' AND CD_COLOR = 'NONE'").Single()["IM_IMAGE"];

@@ -34,9 +34,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
             JsonRequest_DATA_LIST vobjJsonRequest_Data_List = new JsonRequest_DATA_LIST();
             if (vstrBody != "")
             {
-                // Replacing the text null also changes any string value containing it, not only
-                // JSON nulls.
-                vstrBody = vstrBody.Replace("null", "\"\"");
+                vstrBody = CommonFunction.JsonNullToEmpty(vstrBody);
                 vobjJsonRequest_Data_List = JsonConvert.DeserializeObject<JsonRequest_DATA_LIST>(vstrBody);
 
                 JsonResonse_RESULT_LIST vobjJsonResonse_Result_List = new JsonResonse_RESULT_LIST();

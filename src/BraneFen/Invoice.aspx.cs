@@ -35,9 +35,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
                 JsonRequest_DATA_LIST vobjJsonRequest_Data_List = new JsonRequest_DATA_LIST();
                 if (vstrBody != "")
                 {
-                    // Every occurrence of the text null becomes an empty string, including null
-                    // inside string values, so no field reaches the save step as a JSON null.
-                    vstrBody = vstrBody.Replace("null", "\"\"");
+                    // Every JSON null becomes an empty string, so no field reaches the save step as
+                    // a JSON null.
+                    vstrBody = CommonFunction.JsonNullToEmpty(vstrBody);
                     vobjJsonRequest_Data_List = JsonConvert.DeserializeObject<JsonRequest_DATA_LIST>(vstrBody);
 
                     JsonResonse_RESULT_LIST vobjJsonResonse_Result_List = new JsonResonse_RESULT_LIST();

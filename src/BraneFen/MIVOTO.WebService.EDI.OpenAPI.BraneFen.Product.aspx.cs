@@ -82,14 +82,14 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
             JsonRequest_DATA_LIST jsonRequest = new JsonRequest_DATA_LIST();
             if (postData != "")
             {
-				postData = postData.Replace("null", "\"\"");
-                jsonRequest = JsonConvert.DeserializeObject<JsonRequest_DATA_LIST>(postData);
+				postData = CommonFunction.JsonNullToEmpty(postData);
+                jsonRequest = JsonConvert.DeserializeObject<JsonRequest_DATA_LIST>(postData, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
                 JsonResonse_RESULT_LIST jsonResonse = new JsonResonse_RESULT_LIST();
                 JsonResonse_RESULT[] results = new JsonResonse_RESULT[jsonRequest.DATA_LIST.Length];
 
                 Login lgn = new Login();
-                lgn.LoginCheck(jsonRequest.EDI_KEY, out CD_CONTRACT, out NM_ERROR);
+                lgn.LoginCheck(jsonRequest.EDI_KEY, out CD_CONTRACT, out string NM_LOGINERROR);
 
 				// EDI LOG INSERT
 				int NO_LOG = CommonFunction.EDI_LOG_INS(CD_CONTRACT, "판다 상품 EDI", "IN", "", postData, "", "");

@@ -57,7 +57,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
             JsonRequest_DATA_LIST jsonRequest = new JsonRequest_DATA_LIST();
             if (postData != "")
             {
-				postData = postData.Replace("null", "\"\"");
+				postData = CommonFunction.JsonNullToEmpty(postData);
                 jsonRequest = JsonConvert.DeserializeObject<JsonRequest_DATA_LIST>(postData);
 
                 JsonResonse_RESULT_LIST jsonResonse = new JsonResonse_RESULT_LIST();

@@ -84,6 +84,15 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Classes
             }
         }
 
+        /// <summary>
+        /// Turns every JSON null of a document into an empty string; the text inside string values
+        /// is left as it is.
+        /// </summary>
+        public static string JsonNullToEmpty(string json)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(json, "\"(?:[^\"\\\\]|\\\\.)*\"|null", m => m.Value == "null" ? "\"\"" : m.Value);
+        }
+
         public static int EDI_LOG_INS(int CD_CONTRACT, string NM_GUBUN, string CD_OUTIN, string NM_URL, string NM_EDI, string NM_KEYNAME, string NM_KEYVALUE)
         {
             int returnValue = -1;
