@@ -104,7 +104,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
 
 						if (CD_CONTRACT <= 0)
 						{
-							YN_RESULT = "N";
+							throw new Exception(NM_LOGINERROR);
 						}
 
 						// 이미지가 없을 때 가격만 UPDATE 체크 변수
@@ -176,7 +176,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.BraneFen
 
 
 						// 상품이미지 처리
-						if (YN_RESULT == "Y" && jsonRequest.DATA_LIST[i].NM_IMAGEURL != "" && !YN_WARE01)
+						if (YN_RESULT == "Y" && !string.IsNullOrEmpty(jsonRequest.DATA_LIST[i].NM_IMAGEURL) && !YN_WARE01)
 						{
 							try
 							{
