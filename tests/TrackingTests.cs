@@ -54,11 +54,12 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void A_number_known_nowhere_shows_nothing()
+        public void A_number_known_nowhere_shows_the_failed_lookup()
         {
             string page = program.Http.GetStringAsync("Valnetia/post.aspx?t=6079999999999").Result;
             Assert.Empty(Grid(page, "grdRelease"));
             Assert.Equal(("", ""), (Label(page, "txtrecevnm"), Label(page, "txtregino")));
+            Assert.Contains("(404) Not Found", Label(page, "lblError"));
         }
 
         [Fact]

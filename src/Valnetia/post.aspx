@@ -9,6 +9,7 @@
         <dx:ASPxLabel ID="ASPxLabel2" runat="server" Text="주문번호 / 송장번호" />
         <dx:ASPxTextBox ID="txtKeyword" runat="server" />
         <dx:ASPxButton ID="btnSearch" runat="server" Text="조회" OnClick="btnSearch_Click" />
+        <dx:ASPxLabel ID="lblError" runat="server" EnableViewState="false" />
         <dx:ASPxLabel ID="ASPxLabel1" runat="server" Text="출고" />
         <dx:ASPxGridView ID="grdRelease" runat="server" />
         <dx:ASPxLabel ID="ASPxLabel3" runat="server" Text="배송" />

@@ -138,9 +138,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                lblError.Text = ex.Message;
             }
             finally
             {
@@ -167,9 +167,11 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
 
                 XmlSerializer serial = new XmlSerializer(typeof(trace));
 
-                XmlReader reader = XmlReader.Create(_restUrl);
-
-                trace inet_valid = (trace)serial.Deserialize(reader);
+                trace inet_valid;
+                using (XmlReader reader = XmlReader.Create(_restUrl))
+                {
+                    inet_valid = (trace)serial.Deserialize(reader);
+                }
                 txtrecevnm.Text = inet_valid.recevnm + " (" + inet_valid.sendnm + ")";
                 txtregino.Text = inet_valid.regino;
                 txtmailtypenm.Text = inet_valid.mailtypenm;
@@ -180,7 +182,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
                 dtList.Columns.Add("tracestatus", typeof(string));
                 dtList.Columns.Add("memo", typeof(string));
 
-                foreach (item inet_item in inet_valid.itemlist)
+                foreach (item inet_item in inet_valid.itemlist ?? new item[0])
                 {
                     DataRow dr = dtList.NewRow();
 

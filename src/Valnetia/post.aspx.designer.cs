@@ -7,6 +7,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
         protected global::DevExpress.Web.ASPxLabel ASPxLabel2;
         protected global::DevExpress.Web.ASPxTextBox txtKeyword;
         protected global::DevExpress.Web.ASPxButton btnSearch;
+        protected global::DevExpress.Web.ASPxLabel lblError;
         protected global::DevExpress.Web.ASPxLabel ASPxLabel1;
         protected global::DevExpress.Web.ASPxGridView grdRelease;
         protected global::DevExpress.Web.ASPxLabel ASPxLabel3;
