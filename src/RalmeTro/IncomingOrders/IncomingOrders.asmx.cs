@@ -263,7 +263,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.IncomingOrders
             }
             finally
             {
-                WriteXMLOrder(Orders);
+                if (Orders != null) WriteXMLOrder(Orders);
             }
 
             return RESULT;

@@ -269,9 +269,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.Inventory
                 }
                 return returnValue;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new Exception("Error");
+                throw new Exception(ex.Message);
             }
             finally
             {
