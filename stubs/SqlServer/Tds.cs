@@ -189,13 +189,16 @@ namespace SqlServer
             string procedure = length == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "?") : Encoding.Unicode.GetString(r.ReadBytes(2 * length));
             r.ReadUInt16();
             var args = new List<(string Name, bool Output, Variable Value)>();
+            string unsupplied = null;
             while (r.BaseStream.Position < r.BaseStream.Length)
             {
                 string name = Encoding.Unicode.GetString(r.ReadBytes(2 * r.ReadByte()));
                 byte status = r.ReadByte();
                 var value = ReadValue(r);
-                // A parameter sent as DEFAULT takes the procedure's default.
+                // A parameter sent as DEFAULT (a null value) takes the procedure's default; the
+                // statement of sp_executesql has none, so SQL Server refuses it.
                 if ((status & 2) == 0) args.Add((name, (status & 1) != 0, value));
+                else unsupplied ??= name;
             }
 
             var outputs = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
@@ -204,7 +207,8 @@ namespace SqlServer
             {
                 var scope = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
                 foreach (var a in args.Skip(2)) scope[a.Name] = a.Value;
-                results = session.RunBatch((string)args[0].Value.Value, scope);
+                results = unsupplied == null ? session.RunBatch((string)args[0].Value.Value, scope)
+                    : new List<object> { new SqlError(8178, "The parameterized query '(" + args[1].Value.Value + ")" + args[0].Value.Value + "' expects the parameter '" + unsupplied + "', which was not supplied.") };
             }
             else if (procedure.EndsWith("sp_procedure_params_100_managed]", StringComparison.OrdinalIgnoreCase))
             {
