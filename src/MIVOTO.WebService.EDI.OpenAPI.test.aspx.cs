@@ -53,7 +53,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
         {
             string CD_CUST = WebBase.Req(this.Context, "CD_CUST");
 
-			Response.Write("CD_CUST1 : " + CD_CUST); Response.End();
+			Response.Write("CD_CUST1 : " + HttpUtility.HtmlEncode(CD_CUST)); Response.End();
         }
 
 
@@ -72,7 +72,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 		[WebMethod]
         public static string Receive(string CD_CUST, string CD_USER, string CD_PWD, JsonRequest_DATA_LIST[] DATA_LIST)
         {
-            return DATA_LIST[2].NM_COMPANYIP.ToString();
+            return DATA_LIST != null && DATA_LIST.Length > 2 ? DATA_LIST[2].NM_COMPANYIP ?? "" : "";
         }
 
 

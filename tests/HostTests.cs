@@ -28,14 +28,15 @@ namespace BackEnd.Tests
         [Fact]
         public void TestPage_echoes_the_customer_code()
         {
-            Assert.Equal("CD_CUST1 : C042", program.Http.GetStringAsync("test.aspx?CD_CUST=C042").Result);
+            Assert.Equal("CD_CUST1 : C&amp;042", program.Http.GetStringAsync("test.aspx?CD_CUST=C%26042").Result);
         }
 
         [Fact]
-        public void Receive_gives_the_third_record_name()
+        public void Receive_gives_the_third_record_name_if_there_is_one()
         {
             string list = "[{\"NM_COMPANYIP\":\"one\"},{\"NM_COMPANYIP\":\"two\"},{\"NM_COMPANYIP\":\"three\"}]";
             Assert.Equal("three", PageMethod("test.aspx/Receive", "{\"CD_CUST\":\"C\",\"CD_USER\":\"U\",\"CD_PWD\":\"P\",\"DATA_LIST\":" + list + "}"));
+            Assert.Equal("", PageMethod("test.aspx/Receive", "{\"CD_CUST\":\"C\",\"CD_USER\":\"U\",\"CD_PWD\":\"P\",\"DATA_LIST\":[{\"NM_COMPANYIP\":\"one\"}]}"));
         }
 
         [Fact]
