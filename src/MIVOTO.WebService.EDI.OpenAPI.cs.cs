@@ -516,7 +516,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Classes
                 sb.AppendLine("SELECT TOP 1 CD_CONTRACT FROM T_CONTRACT WHERE CONVERT(VARCHAR(100), CD_EDIKEY) = @CD_EDIKEY AND YN_USE = 'Y' AND YN_EDI = 'Y'");
                 SqlParameter[] sqlPar = new SqlParameter[1];
 
-                sqlPar[0] = new SqlParameter("@CD_EDIKEY", EDI_KEY);
+                sqlPar[0] = new SqlParameter("@CD_EDIKEY", EDI_KEY ?? "");
 
                 DataManager mgr = new DataManager();
                 DataSet ds = mgr.GetDataSetNoEncoding(-1, CommandType.Text, sb.ToString(), sqlPar, 1800, IsolationLevel.ReadUncommitted, "", "", this.ToString(), false);
