@@ -71,18 +71,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -154,18 +154,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -337,18 +337,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -419,18 +419,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -592,7 +592,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandText = ProcedureName;
 
 
-                    foreach (SqlParameter sp in Params)
+                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
                     {
                         sp.ParameterName = sp.ParameterName;
                         sp.Value = sp.Value;
@@ -692,7 +692,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandText = ProcedureName;
 
 
-                    foreach (SqlParameter sp in Params)
+                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
                     {
                         sp.ParameterName = sp.ParameterName;
                         sp.Value = sp.Value;
@@ -816,7 +816,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandText = ProcedureName;
 
 
-                    foreach (SqlParameter sp in Params)
+                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
                     {
                         sp.ParameterName = sp.ParameterName;
                         sp.Value = sp.Value;
@@ -991,7 +991,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandText = ProcedureName;
 
 
-                    foreach (SqlParameter sp in Params)
+                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
                     {
                         sp.ParameterName = sp.ParameterName;
                         sp.Value = sp.Value;
@@ -1090,7 +1090,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandText = ProcedureName;
 
 
-                    foreach (SqlParameter sp in Params)
+                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
                     {
                         sp.ParameterName = sp.ParameterName;
                         sp.Value = sp.Value;
@@ -1214,7 +1214,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandText = ProcedureName;
 
 
-                    foreach (SqlParameter sp in Params)
+                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
                     {
                         sp.ParameterName = sp.ParameterName;
                         sp.Value = sp.Value;
@@ -1778,18 +1778,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -1892,18 +1892,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -2093,18 +2093,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -2207,18 +2207,18 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                             if (dt.GetChanges() != null)
                             {
-                                for (int i = 0; i < dt.GetChanges().Rows.Count; i++)
+                                for (int i = 0; i < dt.Rows.Count; i++)
                                 {
-                                    DataRow dr = dt.GetChanges().Rows[i];
+                                    DataRow dr = dt.Rows[i];
                                     if (dr.RowState == DataRowState.Deleted)
                                     {
-                                        dr.AcceptChanges();
+                                        dr.RejectChanges();
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
-
+                                        dr.AcceptChanges();
                                         dr.Delete();
                                     }
-                                    else
+                                    else if (dr.RowState != DataRowState.Unchanged)
                                     {
                                         dr["CD_USER"] = UserID;
                                         dr["NO_IPADDRESS"] = IPAddress;
@@ -2520,10 +2520,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
         {
             try
             {
-                if (Ex != null)
-                {
-                    WriteLogToFile(CD_CONTRACT, Ex, SQL, Params, UserID, IPAddress, Form);
-                }
+                WriteLogToFile(CD_CONTRACT, Ex, SQL, Params, UserID, IPAddress, Form);
             }
             catch (Exception Exc)
             {
@@ -2534,10 +2531,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
         {
             try
             {
-                if (Ex != null)
-                {
-                    WriteLogToFile(CD_CUST, Ex, SQL, Params, UserID, IPAddress, Form);
-                }
+                WriteLogToFile(CD_CUST, Ex, SQL, Params, UserID, IPAddress, Form);
             }
             catch (Exception Exc)
             {
