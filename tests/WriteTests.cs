@@ -143,8 +143,11 @@ namespace BackEnd.Tests
             Assert.Equal((1L, 0L), (Log(reply)["NO_COUNT"], Log(reply)["NO_FAIL"]));
         }
 
-        /// <summary>A 240 x 120 PNG, served once on loopback for the product page to fetch.</summary>
-        private static string ServeImage()
+        /// <summary>
+        /// 240 x 120 PNGs, item.png in RGB and palette.png with a palette, each served once on
+        /// loopback for the product page to fetch.
+        /// </summary>
+        private static string ServeImages()
         {
             static byte[] BigEndian(int value) => BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(value));
             static int Crc(byte[] data)
@@ -157,41 +160,51 @@ namespace BackEnd.Tests
                 }
                 return (int)~c;
             }
-            var pixels = new MemoryStream();
-            using (var z = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Fastest, true))
-                for (int y = 0; y < 120; y++) z.Write(new byte[] { 0 }.Concat(Enumerable.Range(0, 240 * 3).Select(x => (byte)(x + y))).ToArray());
-            var png = new MemoryStream();
-            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            void Chunk(string type, byte[] data)
+            static byte[] Png(byte colorType, int bytesPerPixel, byte[] palette)
             {
-                var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-                png.Write(BigEndian(data.Length)); png.Write(body); png.Write(BigEndian(Crc(body)));
+                var pixels = new MemoryStream();
+                using (var z = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Fastest, true))
+                    for (int y = 0; y < 120; y++) z.Write(new byte[] { 0 }.Concat(Enumerable.Range(0, 240 * bytesPerPixel).Select(x => (byte)((x + y) % (palette == null ? 256 : 4)))).ToArray());
+                var png = new MemoryStream();
+                png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+                void Chunk(string type, byte[] data)
+                {
+                    var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+                    png.Write(BigEndian(data.Length)); png.Write(body); png.Write(BigEndian(Crc(body)));
+                }
+                Chunk("IHDR", BigEndian(240).Concat(BigEndian(120)).Concat(new byte[] { 8, colorType, 0, 0, 0 }).ToArray());
+                if (palette != null) Chunk("PLTE", palette);
+                Chunk("IDAT", pixels.ToArray());
+                Chunk("IEND", new byte[0]);
+                return png.ToArray();
             }
-            Chunk("IHDR", BigEndian(240).Concat(BigEndian(120)).Concat(new byte[] { 8, 2, 0, 0, 0 }).ToArray());
-            Chunk("IDAT", pixels.ToArray());
-            Chunk("IEND", new byte[0]);
-            var image = png.ToArray();
+            var images = new Dictionary<string, byte[]> { ["/item.png"] = Png(2, 3, null), ["/palette.png"] = Png(3, 1, new byte[] { 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 255 }) };
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:18080/");
             listener.Start();
             Task.Run(() =>
             {
-                var context = listener.GetContext();
-                context.Response.ContentType = "image/png";
-                context.Response.ContentLength64 = image.Length;
-                context.Response.OutputStream.Write(image);
-                context.Response.Close();
+                for (int served = 0; served < images.Count; served++)
+                {
+                    var context = listener.GetContext();
+                    var image = images[context.Request.Url.AbsolutePath];
+                    context.Response.ContentType = "image/png";
+                    context.Response.ContentLength64 = image.Length;
+                    context.Response.OutputStream.Write(image);
+                    context.Response.Close();
+                }
                 listener.Stop();
             });
-            return "http://127.0.0.1:18080/item.png";
+            return "http://127.0.0.1:18080/";
         }
 
         [Fact]
         public void Product_page_saves_brand_product_and_thumbnail()
         {
+            string images = ServeImages();
             string json = "{\"EDI_KEY\":\"" + Key + "\",\"YN_LASTSEND\":\"Y\",\"DATA_LIST\":[{\"CD_PRODUCT\":\"P300\",\"CD_PRODUCTMAIN\":\"P3\",\"NM_PRODUCT\":\"모자\",\"CD_BRAND\":\"B1\",\"NM_BRAND\":\"브랜드\","
-                + "\"PR_TAG\":1000.5,\"CD_COMPANYIP\":\"V01\",\"NM_IMAGEURL\":\"" + ServeImage() + "\"},"
-                + "{\"CD_PRODUCT\":\"P301\",\"NM_PRODUCT\":\"nullable cap\",\"CD_BRAND\":\"B1\",\"NM_BRAND\":\"브랜드\",\"PR_TAG\":null,\"PR_NORMAL\":900}]}";
+                + "\"PR_TAG\":1000.5,\"CD_COMPANYIP\":\"V01\",\"NM_IMAGEURL\":\"" + images + "item.png\"},"
+                + "{\"CD_PRODUCT\":\"P301\",\"NM_PRODUCT\":\"nullable cap\",\"CD_BRAND\":\"B1\",\"NM_BRAND\":\"브랜드\",\"PR_TAG\":null,\"PR_NORMAL\":900,\"NM_IMAGEURL\":\"" + images + "palette.png\"}]}";
             string reply = program.PostJson("BraneFen/Product.aspx", json);
             Assert.True(reply == "{\"YN_RESULT\":\"Y\",\"RESULT_LIST\":[]}", reply);
 
@@ -202,11 +215,14 @@ namespace BackEnd.Tests
             var second = program.Rows("SELECT NM_PRODUCT, PR_TAG, PR_NORMAL FROM T_PRODUCT WHERE CD_CONTRACT = 100 AND CD_PRODUCT = 'P301'").Single();
             Assert.Equal(("nullable cap", 0.0, 900.0), (second["NM_PRODUCT"], Convert.ToDouble(second["PR_TAG"]), Convert.ToDouble(second["PR_NORMAL"])));
 
-            // The stored image is a JPEG scaled to 100 pixels on its longer side.
-            var image = (byte[])program.Rows("SELECT IM_IMAGE FROM T_PRODUCTIMAGE WHERE CD_CONTRACT = 100 AND CD_PRODUCT = 'P300' AND CD_COLOR = 'NONE'").Single()["IM_IMAGE"];
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, image.Take(2));
-            int sof = Enumerable.Range(2, image.Length - 9).First(i => image[i] == 0xFF && image[i + 1] == 0xC0);
-            Assert.Equal((50, 100), ((image[sof + 5] << 8) | image[sof + 6], (image[sof + 7] << 8) | image[sof + 8]));
+            // Each stored image, the palette one too, is a JPEG scaled to 100 pixels on its longer side.
+            foreach (string code in new[] { "P300", "P301" })
+            {
+                var image = (byte[])program.Rows("SELECT IM_IMAGE FROM T_PRODUCTIMAGE WHERE CD_CONTRACT = 100 AND CD_PRODUCT = @code AND CD_COLOR = 'NONE'", ("@code", code)).Single()["IM_IMAGE"];
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, image.Take(2));
+                int sof = Enumerable.Range(2, image.Length - 9).First(i => image[i] == 0xFF && image[i + 1] == 0xC0);
+                Assert.Equal((50, 100), ((image[sof + 5] << 8) | image[sof + 6], (image[sof + 7] << 8) | image[sof + 8]));
+            }
         }
 
         [Fact]

@@ -149,8 +149,10 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Classes
 
             if (Image_URL != "")
             {
-                System.Net.WebClient wc = new System.Net.WebClient();
-                returnValue = wc.DownloadData(Image_URL);
+                using (System.Net.WebClient wc = new System.Net.WebClient())
+                {
+                    returnValue = wc.DownloadData(Image_URL);
+                }
 
                 if (Image_size > 0)
                 {
@@ -168,17 +170,17 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Classes
             try
             {
                 using (MemoryStream ms = new MemoryStream(Image))
+                using (System.Drawing.Image imgPhoto = System.Drawing.Image.FromStream(ms))
                 {
                     int maxSize = Image_size;
 
-                    System.Drawing.Image imgPhoto = System.Drawing.Image.FromStream(ms);
                     if (imgPhoto.Width > maxSize
                         || imgPhoto.Height > maxSize)
                     {
-                        imgPhoto = ScaleByPercent(imgPhoto, maxSize);
+                        using (System.Drawing.Image imgScaled = ScaleByPercent(imgPhoto, maxSize))
                         using (MemoryStream ms_new = new MemoryStream())
                         {
-                            imgPhoto.Save(ms_new, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            imgScaled.Save(ms_new, System.Drawing.Imaging.ImageFormat.Jpeg);
                             returnValue = ms_new.ToArray();
                         }
                     }
@@ -186,7 +188,6 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Classes
                     {
                         returnValue = Image;
                     }
-                    imgPhoto.Dispose();
                 }
             }
             catch (Exception ex)
@@ -219,7 +220,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Classes
                 destHeight = sizeW_H;
             }
 
-            Bitmap bmPhoto = new Bitmap(destWidth, destHeight, imgPhoto.PixelFormat);
+            // Graphics cannot draw on a palette bitmap, so a palette image is scaled onto 24-bit colour.
+            Bitmap bmPhoto = new Bitmap(destWidth, destHeight, (imgPhoto.PixelFormat & PixelFormat.Indexed) != 0 ? PixelFormat.Format24bppRgb : imgPhoto.PixelFormat);
             bmPhoto.SetResolution(imgPhoto.HorizontalResolution, imgPhoto.VerticalResolution);
 
             System.Drawing.Graphics grPhoto = System.Drawing.Graphics.FromImage(bmPhoto);
