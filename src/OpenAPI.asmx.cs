@@ -455,7 +455,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                     SqlParameter[] queryParam = new SqlParameter[5];
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_DATE", cancelorder.key_OrderDate);
+                    queryParam[1] = new SqlParameter("@DT_DATE", DT_DATE);
                     queryParam[2] = new SqlParameter("@EX_UNIQUE1", cancelorder.key_OrderNumber);
                     queryParam[3] = new SqlParameter("@CD_USER", _APIHeader.USERID);
                     queryParam[4] = new SqlParameter("@NO_IPADDRESS", _NO_IPADDRESS);
@@ -680,8 +680,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[6];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT",    _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_FROM",        nec_WarehousDateFrom);
-                    queryParam[2] = new SqlParameter("@DT_TO",          nec_WarehouseDateTo);
+                    queryParam[1] = new SqlParameter("@DT_FROM",        DT_FROM);
+                    queryParam[2] = new SqlParameter("@DT_TO",          DT_TO);
                     queryParam[3] = new SqlParameter("@CD_WAREHOUSEP",  nec_WarehouseCode);
                     queryParam[4] = new SqlParameter("@CD_USER",        _APIHeader.USERID);
                     queryParam[5] = new SqlParameter("@NO_IPADDRESS",   _NO_IPADDRESS);
@@ -752,7 +752,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
         }
 
@@ -798,8 +798,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[7];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT"         , _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_FROM"             , nec_OrderDateFrom);
-                    queryParam[2] = new SqlParameter("@DT_TO"               , nec_OrderDateTo);
+                    queryParam[1] = new SqlParameter("@DT_FROM"             , DT_FROM);
+                    queryParam[2] = new SqlParameter("@DT_TO"               , DT_TO);
                     queryParam[3] = new SqlParameter("@CD_WAREHOUSEP"       , nec_WarehouseCode);
                     queryParam[4] = new SqlParameter("@EX_UNIQUE1"          , opt_OrderNumber);
                     queryParam[5] = new SqlParameter("@CD_USER"             , _APIHeader.USERID);
@@ -866,7 +866,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
         }
 
@@ -911,8 +911,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                 {
                     SqlParameter[] queryParam = new SqlParameter[7];
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_FROM", nec_ReturnDateFrom);
-                    queryParam[2] = new SqlParameter("@DT_TO", nec_ReturnDateTo);
+                    queryParam[1] = new SqlParameter("@DT_FROM", DT_FROM);
+                    queryParam[2] = new SqlParameter("@DT_TO", DT_TO);
                     queryParam[3] = new SqlParameter("@CD_WAREHOUSEP", nec_WarehouseCode);
                     queryParam[4] = new SqlParameter("@EX_UNIQUE1", opt_OrderNumber);
                     queryParam[5] = new SqlParameter("@CD_USER", _APIHeader.USERID);
@@ -942,7 +942,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     query.AppendLine("	FROM T_RETURNONLINE A                                                                                                   ");
                     query.AppendLine("		LEFT OUTER JOIN T_SALESONLINE B ON A.CD_CONTRACT = B.CD_CONTRACT AND A.NO_PM1 = B.NO_PM1                               ");
                     query.AppendLine("	WHERE A.CD_CONTRACT = @CD_CONTRACT AND A.DT_BPDATE BETWEEN @DT_FROM AND @DT_TO AND CD_WAREHOUSEP = @CD_WAREHOUSEP        ");
-                    query.AppendLine("    AND B.EX_UNIQUE1 = CASE ISNULL(@EX_UNIQUE1,'') WHEN '' THEN B.EX_UNIQUE1 ELSE @EX_UNIQUE1 END ");
+                    query.AppendLine("    AND ISNULL(B.EX_UNIQUE1,'') = CASE ISNULL(@EX_UNIQUE1,'') WHEN '' THEN ISNULL(B.EX_UNIQUE1,'') ELSE @EX_UNIQUE1 END ");
 
                     using (DataTable dt = manager.GetDataSetNoEncoding(_CD_CONTRACT, CommandType.Text
                             , query.ToString(), queryParam, 1000, System.Data.IsolationLevel.ReadCommitted, _APIHeader.USERID, "", this.ToString()).Tables[0])
@@ -980,7 +980,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
         }
 
@@ -1025,8 +1025,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[7];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_FROM", nec_ReleaseDateFrom);
-                    queryParam[2] = new SqlParameter("@DT_TO", nec_ReleaseDateTo);
+                    queryParam[1] = new SqlParameter("@DT_FROM", DT_FROM);
+                    queryParam[2] = new SqlParameter("@DT_TO", DT_TO);
                     queryParam[3] = new SqlParameter("@CD_WAREHOUSEP", nec_WarehouseCode);
                     queryParam[4] = new SqlParameter("@EX_UNIQUE1", opt_OrderNumber);
                     queryParam[5] = new SqlParameter("@CD_USER", _APIHeader.USERID);
@@ -1097,7 +1097,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
 
             
@@ -1143,7 +1143,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[6];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_DATE", nec_Date);
+                    queryParam[1] = new SqlParameter("@DT_DATE", DT_DATE);
                     queryParam[2] = new SqlParameter("@CD_WAREHOUSEP", nec_WarehouseCode);
                     queryParam[3] = new SqlParameter("@CD_PRODUCT", nec_ProductCode);
                     queryParam[4] = new SqlParameter("@CD_USER", _APIHeader.USERID);
@@ -1297,7 +1297,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
 
         }
@@ -1336,7 +1336,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[5];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_DATE", nec_Date);
+                    queryParam[1] = new SqlParameter("@DT_DATE", DT_DATE);
                     queryParam[2] = new SqlParameter("@CD_WAREHOUSEP", nec_WarehouseCode);
                     queryParam[3] = new SqlParameter("@CD_USER", _APIHeader.USERID);
                     queryParam[4] = new SqlParameter("@NO_IPADDRESS", _NO_IPADDRESS); 
@@ -1489,7 +1489,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
         }
 
@@ -1540,8 +1540,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[7];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_FROM", nec_DateFrom);
-                    queryParam[2] = new SqlParameter("@DT_TO", nec_DateTo);
+                    queryParam[1] = new SqlParameter("@DT_FROM", DT_FROM);
+                    queryParam[2] = new SqlParameter("@DT_TO", DT_TO);
                     queryParam[3] = new SqlParameter("@CD_WAREHOUSEP", nec_WarehouseCode);
                     queryParam[4] = new SqlParameter("@CD_PRODUCT", nec_ProductCode);
                     queryParam[5] = new SqlParameter("@CD_USER", _APIHeader.USERID);
@@ -1615,7 +1615,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
 
 
@@ -1662,8 +1662,8 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     SqlParameter[] queryParam = new SqlParameter[6];
 
                     queryParam[0] = new SqlParameter("@CD_CONTRACT", _CD_CONTRACT);
-                    queryParam[1] = new SqlParameter("@DT_FROM", nec_DateFrom);
-                    queryParam[2] = new SqlParameter("@DT_TO", nec_DateTo);
+                    queryParam[1] = new SqlParameter("@DT_FROM", DT_FROM);
+                    queryParam[2] = new SqlParameter("@DT_TO", DT_TO);
                     queryParam[3] = new SqlParameter("@CD_WAREHOUSEP", nec_WarehouseCode);
                     queryParam[4] = new SqlParameter("@CD_USER", _APIHeader.USERID);
                     queryParam[5] = new SqlParameter("@NO_IPADDRESS", _NO_IPADDRESS); 
@@ -1738,7 +1738,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             }
             catch (Exception ex)
             {
-                throw new Exception("Exception");
+                throw new Exception(ex.Message);
             }
         }
     }

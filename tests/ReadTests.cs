@@ -44,17 +44,17 @@ namespace BackEnd.Tests
         [Fact]
         public void BackOrderList_gives_held_and_delayed_lines()
         {
-            var rows = List("Get_BackOrderList", ("nec_OrderDateFrom", "20240101"), ("nec_OrderDateTo", "20240131"), ("nec_WarehouseCode", "WH01"));
+            var rows = List("Get_BackOrderList", ("nec_OrderDateFrom", "2024-01-01"), ("nec_OrderDateTo", "2024-01-31"), ("nec_WarehouseCode", "WH01"));
             Assert.Equal(new[] { "S0002/1/40/N", "S0002/2//Y" }, rows.Select(r => r["SalesKeyNumber"] + "/" + r["SalesSequence"] + "/" + r["BackOrderState"] + "/" + r["BackOrderPauseState"]));
             Assert.Equal("이영희", rows[0]["ReceiverName"]);
         }
 
         [Fact]
-        public void ReturnList_gives_the_returns_with_their_order()
+        public void ReturnList_gives_the_returns_with_their_order_if_any()
         {
             var rows = List("Get_ReturnList", ("nec_ReturnDateFrom", "20240101"), ("nec_ReturnDateTo", "20240131"), ("nec_WarehouseCode", "WH01"));
-            Assert.Equal(new[] { "701", "702" }, rows.Select(r => r["SlipNumber"]));
-            Assert.All(rows, r => Assert.Equal("ORD-1", r["OrderNumber"]));
+            Assert.Equal(new[] { "701", "702", "703" }, rows.Select(r => r["SlipNumber"]));
+            Assert.Equal(new[] { "ORD-1", "ORD-1", "" }, rows.Select(r => r["OrderNumber"]));
             Assert.Equal("6890009998894", rows[1]["ReturnTrackingNumber"]);
         }
 
@@ -136,7 +136,7 @@ namespace BackEnd.Tests
             Assert.Contains("Invalid Username or Password", wrongPassword.Element("faultstring").Value);
 
             var notADate = program.Soap("OpenAPI.asmx", Api, "Get_ReturnList", ApiHeader(Key), ("nec_ReturnDateFrom", "2024-13-45"), ("nec_ReturnDateTo", "20240131"), ("nec_WarehouseCode", "WH01"));
-            Assert.Contains("System.Exception: Exception", notADate.Element("faultstring").Value);
+            Assert.Contains("System.Exception: nec_ReturnDateFrom", notADate.Element("faultstring").Value);
         }
     }
 }

@@ -85,7 +85,7 @@ namespace BackEnd.Tests
         {
             Order("WEB-2", "Lee", "P100", "RED", "M", "8800000000011", 1);
             Order("WEB-2", "Lee", "P200", "BLK", "XL", "8800000000035", 3);
-            var reply = Call("Set_CancelOrderByOrderNumber", Record("cancelorder", ("key_OrderDate", "20240301"), ("key_OrderNumber", "WEB-2")));
+            var reply = Call("Set_CancelOrderByOrderNumber", Record("cancelorder", ("key_OrderDate", "2024-03-01"), ("key_OrderNumber", "WEB-2")));
             Assert.Equal(new[] { "1:Success", "2:Success" }, Cancelled(reply));
         }
 
