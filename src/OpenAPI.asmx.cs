@@ -63,7 +63,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
         /// </summary>
         private String CheckAPIHeader()
         {
-            var host = Dns.GetHostAddresses(HttpContext.Current.Request.UserHostAddress);
+            Dns.GetHostAddresses(HttpContext.Current.Request.UserHostAddress);
             _NO_IPADDRESS = Context.Request.UserHostAddress;
 
             if (isTestMode == true)
@@ -89,8 +89,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
             try
             {
-                int licenseContract = GetContract(_APIHeader.EDIKey);
-                _CD_CONTRACT = licenseContract;
+                _CD_CONTRACT = GetContract(_APIHeader.EDIKey);
                 return "";
 
             }
@@ -198,7 +197,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     queryParam[10] = new SqlParameter("@CD_USER", _APIHeader.USERID);
                     queryParam[11] = new SqlParameter("@NO_IPADDRESS", _NO_IPADDRESS);
 
-                    if ((int)company.Do == (int)SOAPBase.enumDo.INSERT
+                    if (company.Do == SOAPBase.enumDo.INSERT
                         || company.Do == SOAPBase.enumDo.UPDATE
                         || company.Do == SOAPBase.enumDo.DELETE)
                     {
@@ -214,11 +213,11 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                     StringBuilder query = new StringBuilder();
 
-                    if(company.nec_CompanyType == MIVOTO.WebService.EDI.OpenAPI.Company.enumCompanyType.forSales)
+                    if(company.nec_CompanyType == Company.enumCompanyType.forSales)
                     {
                         query.AppendLine("SELECT * FROM T_COMPANYSL WHERE CD_CONTRACT = @CD_CONTRACT AND CD_COMPANYSL = @CD_COMPANY");
                     }
-                    else if(company.nec_CompanyType == 0)
+                    else if(company.nec_CompanyType == Company.enumCompanyType.forBuying)
                     {
                         query.AppendLine("SELECT * FROM T_COMPANYIP WHERE CD_CONTRACT = @CD_CONTRACT AND CD_COMPANYIP = @CD_COMPANY");
                     }
@@ -227,7 +226,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     {
                         if (dt.Rows.Count == 1)
                         {
-                            if (company.nec_CompanyType == MIVOTO.WebService.EDI.OpenAPI.Company.enumCompanyType.forSales)
+                            if (company.nec_CompanyType == Company.enumCompanyType.forSales)
                             {
                                 company.key_CompanyCode = dt.Rows[0]["CD_COMPANYSL"].ToString();
                                 company.nec_CompanyName = dt.Rows[0]["NM_COMPANYSL"].ToString();
@@ -237,7 +236,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 company.opt_ContactAddress = dt.Rows[0]["NM_ADDRSL"].ToString();
                                 company.opt_CompanyMemo = dt.Rows[0]["MM_MEMO"].ToString();
                             }
-                            else if (company.nec_CompanyType == 0)
+                            else if (company.nec_CompanyType == Company.enumCompanyType.forBuying)
                             {
                                 company.key_CompanyCode = dt.Rows[0]["CD_COMPANYIP"].ToString();
                                 company.nec_CompanyName = dt.Rows[0]["NM_COMPANYIP"].ToString();
@@ -438,7 +437,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
             try
             {
 
-                String DT_DATE = ValidateDateValue(cancelorder.key_OrderDate).ToString();
+                String DT_DATE = ValidateDateValue(cancelorder.key_OrderDate);
                 if (DT_DATE == "")
                 {
                     throw new Exception("key_OrderDate");
@@ -522,7 +521,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                 foreach (CancelOrderDetail orderDetail in cancelOrderDetail)
                 {
-                    if (orderDetail.ReturnMessage == null || orderDetail.ReturnMessage.ToString() == "")
+                    if (orderDetail.ReturnMessage == null || orderDetail.ReturnMessage == "")
                     {
                         orderDetail.ReturnMessage = ex.Message;
                         break;
@@ -628,7 +627,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
                 foreach (CancelOrderDetail orderDetail in cancelOrderDetail)
                 {
-                    if (orderDetail.ReturnMessage == null || orderDetail.ReturnMessage.ToString() == "")
+                    if (orderDetail.ReturnMessage == null || orderDetail.ReturnMessage == "")
                     {
                         orderDetail.ReturnMessage = ex.Message;
                         break;
