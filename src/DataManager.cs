@@ -591,24 +591,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.CommandText = ProcedureName;
 
-
-                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
-                    {
-                        sp.ParameterName = sp.ParameterName;
-                        sp.Value = sp.Value;
-                    }
-
-
                     Parameters = GetSpParameterSet(Con, ProcedureName);
 
-                    bool DecryptParameterKey = false;
+                    bool ParameterFound = false;
 
                     foreach (SqlParameter spp in Parameters)
                     {
-                        DecryptParameterKey = false;
+                        ParameterFound = false;
                         if (spp.ParameterName == "@CD_USER" || spp.ParameterName == "@NO_IPADDRESS")
                         {
-                            DecryptParameterKey = true;
+                            ParameterFound = true;
                         }
                         else
                         {
@@ -618,16 +610,15 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 {
                                     if (spp.ParameterName == sp.ParameterName)
                                     {
-                                        DecryptParameterKey = true;
+                                        ParameterFound = true;
                                         sp.Size = spp.Size;
-                                        sp.Value = sp.Value;
                                         Command.Parameters.Add(sp);
                                     }
                                 }
                             }
                         }
 
-                        if (!DecryptParameterKey)
+                        if (!ParameterFound)
                         {
                             throw new Exception("NeedUpdateException [" + ProcedureName + " - " + spp.ParameterName + "]");
                         }
@@ -691,24 +682,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.CommandText = ProcedureName;
 
-
-                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
-                    {
-                        sp.ParameterName = sp.ParameterName;
-                        sp.Value = sp.Value;
-                    }
-
-
                     Parameters = GetSpParameterSet(Con, ProcedureName);
 
-                    bool DecryptParameterKey = false;
+                    bool ParameterFound = false;
 
                     foreach (SqlParameter spp in Parameters)
                     {
-                        DecryptParameterKey = false;
+                        ParameterFound = false;
                         if (spp.ParameterName == "@CD_USER" || spp.ParameterName == "@NO_IPADDRESS")
                         {
-                            DecryptParameterKey = true;
+                            ParameterFound = true;
                         }
                         else
                         {
@@ -718,17 +701,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 {
                                     if (spp.ParameterName == sp.ParameterName)
                                     {
-                                        DecryptParameterKey = true;
+                                        ParameterFound = true;
                                         sp.Size = spp.Size;
                                         sp.Direction = spp.Direction;
-                                        sp.Value = sp.Value;
                                         Command.Parameters.Add(sp);
                                     }
                                 }
                             }
                         }
 
-                        if (!DecryptParameterKey)
+                        if (!ParameterFound)
                         {
                             throw new Exception("NeedUpdateException [" + ProcedureName + " - " + spp.ParameterName + "]");
                         }
@@ -815,24 +797,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.CommandText = ProcedureName;
 
-
-                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
-                    {
-                        sp.ParameterName = sp.ParameterName;
-                        sp.Value = sp.Value;
-                    }
-
-
                     Parameters = GetSpParameterSet(Con, ProcedureName);
 
-                    bool DecryptParameterKey = false;
+                    bool ParameterFound = false;
 
                     foreach (SqlParameter spp in Parameters)
                     {
-                        DecryptParameterKey = false;
+                        ParameterFound = false;
                         if (spp.ParameterName == "@CD_USER" || spp.ParameterName == "@NO_IPADDRESS")
                         {
-                            DecryptParameterKey = true;
+                            ParameterFound = true;
                         }
                         else
                         {
@@ -842,17 +816,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 {
                                     if (spp.ParameterName == sp.ParameterName)
                                     {
-                                        DecryptParameterKey = true;
+                                        ParameterFound = true;
                                         sp.Size = spp.Size;
                                         sp.Direction = spp.Direction;
-                                        sp.Value = sp.Value;
                                         Command.Parameters.Add(sp);
                                     }
                                 }
                             }
                         }
 
-                        if (!DecryptParameterKey)
+                        if (!ParameterFound)
                         {
                             throw new Exception("NeedUpdateException [" + ProcedureName + " - " + spp.ParameterName + "]");
                         }
@@ -990,24 +963,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.CommandText = ProcedureName;
 
-
-                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
-                    {
-                        sp.ParameterName = sp.ParameterName;
-                        sp.Value = sp.Value;
-                    }
-
-
                     Parameters = GetSpParameterSet(Con, ProcedureName);
 
-                    bool DecryptParameterKey = false;
+                    bool ParameterFound = false;
 
                     foreach (SqlParameter spp in Parameters)
                     {
-                        DecryptParameterKey = false;
+                        ParameterFound = false;
                         if (spp.ParameterName == "@CD_USER" || spp.ParameterName == "@NO_IPADDRESS")
                         {
-                            DecryptParameterKey = true;
+                            ParameterFound = true;
                         }
                         else
                         {
@@ -1017,16 +982,15 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 {
                                     if (spp.ParameterName == sp.ParameterName)
                                     {
-                                        DecryptParameterKey = true;
+                                        ParameterFound = true;
                                         sp.Size = spp.Size;
-                                        sp.Value = sp.Value;
                                         Command.Parameters.Add(sp);
                                     }
                                 }
                             }
                         }
 
-                        if (!DecryptParameterKey)
+                        if (!ParameterFound)
                         {
                             throw new Exception("NeedUpdateException [" + ProcedureName + " - " + spp.ParameterName + "]");
                         }
@@ -1089,24 +1053,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.CommandText = ProcedureName;
 
-
-                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
-                    {
-                        sp.ParameterName = sp.ParameterName;
-                        sp.Value = sp.Value;
-                    }
-
-
                     Parameters = GetSpParameterSet(Con, ProcedureName);
 
-                    bool DecryptParameterKey = false;
+                    bool ParameterFound = false;
 
                     foreach (SqlParameter spp in Parameters)
                     {
-                        DecryptParameterKey = false;
+                        ParameterFound = false;
                         if (spp.ParameterName == "@CD_USER" || spp.ParameterName == "@NO_IPADDRESS")
                         {
-                            DecryptParameterKey = true;
+                            ParameterFound = true;
                         }
                         else
                         {
@@ -1116,17 +1072,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 {
                                     if (spp.ParameterName == sp.ParameterName)
                                     {
-                                        DecryptParameterKey = true;
+                                        ParameterFound = true;
                                         sp.Size = spp.Size;
                                         sp.Direction = spp.Direction;
-                                        sp.Value = sp.Value;
                                         Command.Parameters.Add(sp);
                                     }
                                 }
                             }
                         }
 
-                        if (!DecryptParameterKey)
+                        if (!ParameterFound)
                         {
                             throw new Exception("NeedUpdateException [" + ProcedureName + " - " + spp.ParameterName + "]");
                         }
@@ -1213,24 +1168,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.CommandText = ProcedureName;
 
-
-                    foreach (SqlParameter sp in Params ?? new SqlParameter[0])
-                    {
-                        sp.ParameterName = sp.ParameterName;
-                        sp.Value = sp.Value;
-                    }
-
-
                     Parameters = GetSpParameterSet(Con, ProcedureName);
 
-                    bool DecryptParameterKey = false;
+                    bool ParameterFound = false;
 
                     foreach (SqlParameter spp in Parameters)
                     {
-                        DecryptParameterKey = false;
+                        ParameterFound = false;
                         if (spp.ParameterName == "@CD_USER" || spp.ParameterName == "@NO_IPADDRESS")
                         {
-                            DecryptParameterKey = true;
+                            ParameterFound = true;
                         }
                         else
                         {
@@ -1240,17 +1187,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                                 {
                                     if (spp.ParameterName == sp.ParameterName)
                                     {
-                                        DecryptParameterKey = true;
+                                        ParameterFound = true;
                                         sp.Size = spp.Size;
                                         sp.Direction = spp.Direction;
-                                        sp.Value = sp.Value;
                                         Command.Parameters.Add(sp);
                                     }
                                 }
                             }
                         }
 
-                        if (!DecryptParameterKey)
+                        if (!ParameterFound)
                         {
                             throw new Exception("NeedUpdateException [" + ProcedureName + " - " + spp.ParameterName + "]");
                         }
@@ -1397,8 +1343,6 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                         {
                             foreach (SqlParameter sp in Params)
                             {
-                                sp.ParameterName = sp.ParameterName;
-                                sp.Value = sp.Value;
                                 da.SelectCommand.Parameters.Add(sp);
                             }
                         }
@@ -1475,8 +1419,6 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                         {
                             foreach (SqlParameter sp in Params)
                             {
-                                sp.ParameterName = sp.ParameterName;
-                                sp.Value = sp.Value;
                                 da.SelectCommand.Parameters.Add(sp);
                             }
                         }
@@ -1554,8 +1496,6 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                         {
                             foreach (SqlParameter sp in Params)
                             {
-                                sp.ParameterName = sp.ParameterName;
-                                sp.Value = sp.Value;
                                 da.SelectCommand.Parameters.Add(sp);
                             }
                         }
@@ -1632,8 +1572,6 @@ namespace MIVOTO.WebService.EDI.OpenAPI
                         {
                             foreach (SqlParameter sp in Params)
                             {
-                                sp.ParameterName = sp.ParameterName;
-                                sp.Value = sp.Value;
                                 da.SelectCommand.Parameters.Add(sp);
                             }
                         }
