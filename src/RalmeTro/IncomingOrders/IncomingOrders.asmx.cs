@@ -193,7 +193,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.IncomingOrders
 
                                     SqlParameter[] SQLParam ={
                                                               new SqlParameter("@CD_CONTRACT", _CD_CONTRACT)
-                                                              ,new SqlParameter("@DT_ORDER", this.ValidateDefaultValue(psOrder.RequiredShipDate, DateTime.Now.ToString("yyyyMMdd").Replace("-", "").Substring(0, 8)))
+                                                              ,new SqlParameter("@DT_ORDER", this.ValidateDefaultValue(psOrder.RequiredShipDate, DateTime.Now.ToString("yyyyMMdd")))
                                                               ,new SqlParameter("@EX_UNIQUE1", psOrder.OrderNumber)
                                                               ,new SqlParameter("@CD_COMPANYSL", "유랩코리아(주)")
                                                               ,new SqlParameter("@NM_ORDER", psOrder.CreateDate.ToString())
@@ -222,7 +222,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.IncomingOrders
                                                               ,new SqlParameter("@EX_LOT", "")
                                                               ,new SqlParameter("@NO_QTY", psOrder_Line.Quantity)
                                                               ,new SqlParameter("@PR_SELL", this.ValidateDefaultValue(psOrder_Line.SalePrice, 0))
-                                                              ,new SqlParameter("@RT_MARGIN", SqlDbType.BigInt) { SqlDbType = SqlDbType.Decimal, Value = 0d }                                                              
+                                                              ,new SqlParameter("@RT_MARGIN", SqlDbType.Decimal) { Value = 0d }                                                              
                                                               ,new SqlParameter("@NO_PM2", "")
                                                               ,new SqlParameter("@CD_OSTATE", "")
                                                               ,new SqlParameter("@CD_USER", this._AuthHeader.Username)
@@ -231,11 +231,11 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.IncomingOrders
 
                                     if (psOrder.OrderNotes != null && psOrder.OrderNotes.Length > 0)
                                     {
-                                        foreach (OrderNote psFix in psOrder.OrderNotes)
+                                        foreach (OrderNote psNote in psOrder.OrderNotes)
                                         {
-                                            if (psFix.NoteType == "GuaranteeNumber")
+                                            if (psNote.NoteType == "GuaranteeNumber")
                                             {
-                                                SQLParam[19].Value = psFix.NoteText;
+                                                SQLParam[19].Value = psNote.NoteText;
                                             }
                                         }
                                     }

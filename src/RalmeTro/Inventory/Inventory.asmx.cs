@@ -162,11 +162,11 @@ namespace MIVOTO.WebService.EDI.OpenAPI.RalmeTro.Inventory
         public OrderStatus GetOrderStatus(string orderNumber)
         {
             OrderStatus returnValue = null;
-            string apiLogValue = CheckAPIHeader();
+            string CheckHeader = CheckAPIHeader();
 
-            if (apiLogValue != "")
+            if (CheckHeader != "")
             {
-                throw new Exception("Header Information : " + apiLogValue);
+                throw new Exception("Header Information : " + CheckHeader);
             }
 
             try
