@@ -167,14 +167,14 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
 
                 XmlSerializer serial = new XmlSerializer(typeof(trace));
 
-                trace inet_valid;
+                trace traceResult;
                 using (XmlReader reader = XmlReader.Create(_restUrl))
                 {
-                    inet_valid = (trace)serial.Deserialize(reader);
+                    traceResult = (trace)serial.Deserialize(reader);
                 }
-                txtrecevnm.Text = inet_valid.recevnm + " (" + inet_valid.sendnm + ")";
-                txtregino.Text = inet_valid.regino;
-                txtmailtypenm.Text = inet_valid.mailtypenm;
+                txtrecevnm.Text = traceResult.recevnm + " (" + traceResult.sendnm + ")";
+                txtregino.Text = traceResult.regino;
+                txtmailtypenm.Text = traceResult.mailtypenm;
 
                 DataTable dtList = new DataTable();
                 dtList.Columns.Add("sortingdate", typeof(string));
@@ -182,27 +182,27 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Valnetia
                 dtList.Columns.Add("tracestatus", typeof(string));
                 dtList.Columns.Add("memo", typeof(string));
 
-                foreach (item inet_item in inet_valid.itemlist ?? new item[0])
+                foreach (item traceItem in traceResult.itemlist ?? new item[0])
                 {
                     DataRow dr = dtList.NewRow();
 
-                    dr["sortingdate"] = (inet_item.sortingdate + " " + inet_item.eventhms);
-                    dr["eventregiponm"] = inet_item.eventregiponm;
-                    dr["tracestatus"] = inet_item.tracestatus;
+                    dr["sortingdate"] = (traceItem.sortingdate + " " + traceItem.eventhms);
+                    dr["eventregiponm"] = traceItem.eventregiponm;
+                    dr["tracestatus"] = traceItem.tracestatus;
                     dr["memo"] = "";
 
-                    if (inet_item.tracestatus == "배달준비")
+                    if (traceItem.tracestatus == "배달준비")
                     {
-                        if (inet_item.postmannm != null && inet_item.postmannm.Length > 0)
+                        if (traceItem.postmannm != null && traceItem.postmannm.Length > 0)
                         {
-                            dr["memo"] = "집배원 : " + inet_item.postmannm;
+                            dr["memo"] = "집배원 : " + traceItem.postmannm;
                         }
                     }
-                    else if (inet_item.tracestatus == "배달완료")
+                    else if (traceItem.tracestatus == "배달완료")
                     {
-                        if (inet_valid.signernm != null && inet_valid.signernm.Length > 0)
+                        if (traceResult.signernm != null && traceResult.signernm.Length > 0)
                         {
-                            dr["memo"] = "수령인 : " + inet_valid.signernm + " (" + inet_valid.relationnm + ")";
+                            dr["memo"] = "수령인 : " + traceResult.signernm + " (" + traceResult.relationnm + ")";
                         }
                     }
 
