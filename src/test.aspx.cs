@@ -16,7 +16,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
     {
 		#region JSON Object 클래스
 
-		public class JsonRequest_DATA_LIST
+		public class JsonRequest_DATA
 		{
 			public string CD_COMPANYIP;	            // A.거래처코드/센터코드
 			public string NM_COMPANYIP;				// B.거래처명/센터명
@@ -26,16 +26,16 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 			public string NO_CONTACTIP;             // F.담당자 전화번호
 		}
 
-        public class JsonRequest_DATA
+        public class JsonRequest_DATA_LIST
         {
 			public string CD_CUST;		            // 거래처코드
 			public string CD_USER;					// 사용자코드
 			public string CD_PWD;					// 사용자 비밀번호
 
-			public JsonRequest_DATA_LIST[] DATA_LIST;	   // DATA LIST
+			public JsonRequest_DATA[] DATA_LIST;	   // DATA LIST
         }
 
-        public class JsonResonse_RESULT_LIST
+        public class JsonResonse_RESULT
         {
 			public string CD_COMPANYIP;				// A.거래처코드/센터코드
 			public string NM_COMPANYIP;             // B.거래처명/센터명
@@ -43,9 +43,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 			public string NM_ERROR;                 	// Error 내용
 		}
 
-        public class JsonResonse_RESULT
+        public class JsonResonse_RESULT_LIST
         {
-			public JsonResonse_RESULT_LIST[] RESULT_LIST;
+			public JsonResonse_RESULT[] RESULT_LIST;
 		}
 		#endregion
 
@@ -70,7 +70,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 		/// <param name="DATA_LIST"></param>
 		/// <returns></returns>
 		[WebMethod]
-        public static string Receive(string CD_CUST, string CD_USER, string CD_PWD, JsonRequest_DATA_LIST[] DATA_LIST)
+        public static string Receive(string CD_CUST, string CD_USER, string CD_PWD, JsonRequest_DATA[] DATA_LIST)
         {
             return DATA_LIST != null && DATA_LIST.Length > 2 ? DATA_LIST[2].NM_COMPANYIP ?? "" : "";
         }
@@ -85,9 +85,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 		/// <param name="DATA_LIST"></param>
 		/// <returns></returns>
 		[WebMethod]
-		public static string Receive2(string CD_CUST, string CD_USER, string CD_PWD, JsonRequest_DATA_LIST[] DATA_LIST)
+		public static string Receive2(string CD_CUST, string CD_USER, string CD_PWD, JsonRequest_DATA[] DATA_LIST)
 		{
-			JsonRequest_DATA jsonRequest = new JsonRequest_DATA();
+			JsonRequest_DATA_LIST jsonRequest = new JsonRequest_DATA_LIST();
 
 			jsonRequest.CD_CUST = CD_CUST;
 			jsonRequest.CD_USER = CD_USER;
@@ -98,12 +98,12 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
 
 
-			JsonResonse_RESULT jsonResonse = new JsonResonse_RESULT();
-			JsonResonse_RESULT_LIST[] results = new JsonResonse_RESULT_LIST[DATA_LIST.Length];
-			JsonResonse_RESULT_LIST result = null;
+			JsonResonse_RESULT_LIST jsonResonse = new JsonResonse_RESULT_LIST();
+			JsonResonse_RESULT[] results = new JsonResonse_RESULT[DATA_LIST.Length];
+			JsonResonse_RESULT result = null;
 			for (int i = 0; i < DATA_LIST.Length; i++)
 			{
-				result = new JsonResonse_RESULT_LIST();
+				result = new JsonResonse_RESULT();
 				result.CD_COMPANYIP = DATA_LIST[i].CD_COMPANYIP;
 				result.NM_COMPANYIP = DATA_LIST[i].NM_COMPANYIP;
 				result.NM_RESULT = "yes";
