@@ -37,10 +37,10 @@ namespace MIVOTO.WebService.EDI.OpenAPI.Alritec
         protected void Page_Load(object sender, EventArgs e)
         {
             string sContentPOST = Request.Form.ToString();
-            string sEDIKey = MIVOTO.WebService.EDI.OpenAPI.Classes.CommonFunction.ReqForm(this.Context, "EDI_KEY");      //API KEY (필수)
-            string sCD_BRAND = MIVOTO.WebService.EDI.OpenAPI.Classes.CommonFunction.ReqForm(this.Context, "CD_BRAND");    //브랜드 (필수)
-            string sCD_YEAR = MIVOTO.WebService.EDI.OpenAPI.Classes.CommonFunction.ReqForm(this.Context, "CD_YEAR");      //년도 (필수)
-            string sCD_SEASON = MIVOTO.WebService.EDI.OpenAPI.Classes.CommonFunction.ReqForm(this.Context, "CD_SEASON");  //시즌 (필수)
+            string sEDIKey = CommonFunction.ReqForm(this.Context, "EDI_KEY");      //API KEY (필수)
+            string sCD_BRAND = CommonFunction.ReqForm(this.Context, "CD_BRAND");    //브랜드 (필수)
+            string sCD_YEAR = CommonFunction.ReqForm(this.Context, "CD_YEAR");      //년도 (필수)
+            string sCD_SEASON = CommonFunction.ReqForm(this.Context, "CD_SEASON");  //시즌 (필수)
             int Contract = -1;
             string ContractAlias = "";
 
