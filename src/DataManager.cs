@@ -3693,13 +3693,9 @@ namespace MIVOTO.WebService.EDI.OpenAPI
         }
         private static SqlParameter[] GetSpParameterSetInternal(SqlConnection connection, string spName, bool includeReturnValueParameter)
         {
-            SqlParameter[] cachedParameters;
-
             SqlParameter[] spParameters = DiscoverSpParameterSet(connection, spName, includeReturnValueParameter);
 
-            cachedParameters = spParameters;
-
-            return CloneParameters(cachedParameters);
+            return CloneParameters(spParameters);
 
         }
 
