@@ -123,7 +123,7 @@ namespace MIVOTO.WebService.EDI.OpenAPI
 
 
 
-		#region XXX
+		#region ReceiveTest
 		[WebMethod]
 		public static string ReceiveTest(string EDI_KEY)
 		{
